@@ -158,12 +158,7 @@ internal sealed class Panel
 
     private void Manual()
     {
-        Text("lacking", Chrome.Dim);
-        Toggle("COMMAND", ref Sweep.NoCommand);
-        Toggle("ENGINE", ref Sweep.NoEngine);
-        Toggle("DOCKING", ref Sweep.NoDocking);
-        Toggle("ANY", ref Sweep.AnyOf);
-        NewLine();
+        Lacking(ref Sweep.NoCommand, ref Sweep.NoEngine, ref Sweep.NoDocking, ref Sweep.AnyOf);
         Toggle("CREWED", ref Sweep.Crewed);
         foreach (Area area in Enum.GetValues<Area>())
         {
@@ -230,12 +225,7 @@ internal sealed class Panel
         NewLine();
         Bodies(Auto.Bodies, ref Auto.AllBodies);
         NewLine();
-        Text("lacking", Chrome.Dim);
-        Toggle("COMMAND", ref Auto.NoCommand);
-        Toggle("ENGINE", ref Auto.NoEngine);
-        Toggle("DOCKING", ref Auto.NoDocking);
-        Toggle("ANY", ref Auto.AnyOf);
-        NewLine();
+        Lacking(ref Auto.NoCommand, ref Auto.NoEngine, ref Auto.NoDocking, ref Auto.AnyOf);
         if (Button("RUN NOW")) Auto.Run();
         Text(Status(), Chrome.Dim);
     }
@@ -265,6 +255,16 @@ internal sealed class Panel
             }
         }
         Toggle("ALL", ref all);
+    }
+
+    private void Lacking(ref bool command, ref bool engine, ref bool docking, ref bool any)
+    {
+        Text("lacking", Chrome.Dim);
+        Toggle("COMMAND", ref command);
+        Toggle("ENGINE", ref engine);
+        Toggle("DOCKING", ref docking);
+        Toggle("ANY", ref any);
+        NewLine();
     }
 
     private void Toggle(string label, ref bool value)
