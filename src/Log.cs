@@ -14,7 +14,7 @@ namespace DebrisSweep {
     // =====================================================================================
     internal static class Log {
         private static readonly object Gate = new();
-        public static readonly string UserDir = Path.Combine(Constants.DocumentsFolderPath);
+        public static readonly string UserDir = Constants.DocumentsFolderPath;
         public static readonly string FilePath = Path.Combine(UserDir, "logs", "DebrisSweep.log");
         private static readonly HashSet<string> Once = new();
 
