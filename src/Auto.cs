@@ -211,7 +211,7 @@ internal static class Auto
         ["on"] = On,
         ["every_s"] = Interval,
         ["all_bodies"] = AllBodies,
-        ["bodies"] = new JsonArray([.. Bodies.OrderBy(b => b, StringComparer.Ordinal).Select(b => (JsonNode)b)]),
+        ["bodies"] = new JsonArray([.. Bodies.OrderBy(b => b, StringComparer.Ordinal)]),
         ["no_command"] = NoCommand,
         ["no_engine"] = NoEngine,
         ["no_docking"] = NoDocking,

@@ -154,10 +154,10 @@ internal static class Sweep
         {
             ["area"] = Where.ToString().ToLowerInvariant(),
             ["body"] = BodyId,
-            ["bodies"] = new JsonArray([.. BodyIds.OrderBy(b => b, StringComparer.Ordinal).Select(b => (JsonNode)b)]),
+            ["bodies"] = new JsonArray([.. BodyIds.OrderBy(b => b, StringComparer.Ordinal)]),
             ["all_bodies"] = AllBodies,
             ["site"] = SiteKey,
-            ["sites"] = new JsonArray([.. (body?.Sites.Keys ?? Enumerable.Empty<string>()).Select(k => (JsonNode)k)]),
+            ["sites"] = new JsonArray([.. (body?.Sites.Keys ?? Enumerable.Empty<string>())]),
             ["radius_m"] = Radii[RadiusIx],
             ["no_command"] = NoCommand,
             ["no_engine"] = NoEngine,
@@ -166,11 +166,11 @@ internal static class Sweep
             ["crewed"] = Crewed,
             ["open"] = Settings.Open,
             ["count"] = Listed.Count,
-            ["craft"] = new JsonArray([.. Listed.Select(r => (JsonNode)new JsonObject
+            ["craft"] = new JsonArray([.. Listed.Select(r => new JsonObject
             {
                 ["id"] = r.Craft.Id,
                 ["body"] = r.Body,
-                ["lacks"] = new JsonArray([.. r.Lacks.Select(l => (JsonNode)l)]),
+                ["lacks"] = new JsonArray([.. r.Lacks]),
             })]),
         };
     }
