@@ -237,7 +237,7 @@ internal sealed class Panel
     {
         string text = "AUTO " + Status();
         var min = new Vector2(_left, y);
-        _dl.AddRectFilled(min, min + new Vector2(ImGui.CalcTextSize(text).X * _s + 10 * _s, RowH), Backing);
+        _dl.AddRectFilled(min, min + new Vector2(Width(text), RowH), Backing);
         Chrome.Text(_dl, min + new Vector2(5, 3) * _s, text, Chrome.Accent, _s);
     }
 
