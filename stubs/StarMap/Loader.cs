@@ -62,7 +62,7 @@ public static class Loader
         switch (verb)
         {
             case "wait":
-                for (int i = (int)Math.Round(double.Parse(rest) * 30); i > 0; i--) Frame();
+                for (int i = (int)Math.Round(double.Parse(rest) / Dt); i > 0; i--) Frame();
                 return $"time {Universe.Time:0.##} s";
             case "mouse":
                 io.MousePos = new(float.Parse(args[0]), float.Parse(args[1]));
